@@ -8,7 +8,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
+using System.Threading;
 
 namespace branovia
 {
@@ -104,14 +106,14 @@ namespace branovia
 
             var array = arrayList[0].ToString().Split('=');
             var array2 = arrayList[1].ToString().Split('=');
-            if (Operators.CompareString(array[0], "act", false) != 0 | Operators.CompareString(array[1], "update", false) != 0)
+            if (array.Length < 2 || Operators.CompareString(array[0], "act", false) != 0 || Operators.CompareString(array[1], "update", false) != 0)
             {
                 Console.WriteLine("啟動參數錯誤，本程式僅支援從y-w-y.exe開啟");
                 Console.ReadKey();
                 Environment.Exit(0);
             }
 
-            if (Operators.CompareString(array2[0], "ver", false) != 0)
+            if (array2.Length < 2 || Operators.CompareString(array2[0], "ver", false) != 0)
             {
                 Console.WriteLine("啟動參數錯誤，本程式僅支援從y-w-y.exe開啟");
                 Console.ReadKey();
@@ -124,7 +126,8 @@ namespace branovia
             {
                 try
                 {
-                    MyProject.Computer.Network.Ping("y-w-y.example");
+                    if (!MyProject.Computer.Network.Ping("y-w-y.example"))
+                        throw new PingException("y-w-y.example");
                 }
                 catch (Exception)
                 {
@@ -149,7 +152,7 @@ namespace branovia
                 Directory.CreateDirectory(garveren_update_dir);
 
             garveren_downloader.DownloadFileAsync(new Uri("https://y-w-y.example/download/y-w-y.exe"), Path.Combine(garveren_update_dir, "y-w-y.update"));
-            Console.ReadKey();
+            Thread.Sleep(Timeout.Infinite);
         }
 
         public static void GARVEREN_UnZip()
@@ -166,6 +169,15 @@ namespace branovia
             };
             var process = Process.Start(startInfo);
             process.WaitForExit();
+            if (process.ExitCode != 0)
+            {
+                Console.WriteLine("下載更新包時發生錯誤，請重新下載主程式。");
+                Console.WriteLine("error code: 0x0003");
+                Console.ReadKey();
+                Process.Start("https://y-w-y.example/").Dispose();
+                Environment.Exit(0);
+            }
+
             Console.WriteLine("更新成功!");
             Process.Start(Path.Combine(garveren_dir, "y-w-y.exe")).Dispose();
             Environment.Exit(0);
