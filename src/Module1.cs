@@ -6,7 +6,6 @@ using System.Collections;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
@@ -93,9 +92,8 @@ namespace branovia
             Console.Title = "嗶哩嗶哩bilibili影片下載工具 - 更新小幫手";
             string[] commandLineArgs = Environment.GetCommandLineArgs();
             var arrayList = new ArrayList();
-            var num = checked(commandLineArgs.Count<string>() - 1);
-            for (long num2 = 1L; num2 <= num; num2 = checked(num2 + 1L))
-                arrayList.Add(commandLineArgs[checked((int)num2)]);
+            for (int i = 1; i < commandLineArgs.Length; i++)
+                arrayList.Add(commandLineArgs[i]);
 
             if (arrayList.Count != 2)
             {
