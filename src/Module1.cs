@@ -1,6 +1,4 @@
 using branovia.My;
-using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 using System;
 using System.Collections;
 using System.ComponentModel;
@@ -69,7 +67,7 @@ namespace branovia
                 Environment.Exit(0);
             }
 
-            if (!Information.IsNothing(e.Error))
+            if (e.Error != null)
             {
                 Console.WriteLine();
                 Console.WriteLine("下載更新包時發生錯誤，請重新下載主程式。");
@@ -104,14 +102,14 @@ namespace branovia
 
             var array = arrayList[0].ToString().Split('=');
             var array2 = arrayList[1].ToString().Split('=');
-            if (array.Length < 2 || Operators.CompareString(array[0], "act", false) != 0 || Operators.CompareString(array[1], "update", false) != 0)
+            if (array.Length < 2 || array[0] != "act" || array[1] != "update")
             {
                 Console.WriteLine("啟動參數錯誤，本程式僅支援從y-w-y.exe開啟");
                 Console.ReadKey();
                 Environment.Exit(0);
             }
 
-            if (array2.Length < 2 || Operators.CompareString(array2[0], "ver", false) != 0)
+            if (array2.Length < 2 || array2[0] != "ver")
             {
                 Console.WriteLine("啟動參數錯誤，本程式僅支援從y-w-y.exe開啟");
                 Console.ReadKey();
