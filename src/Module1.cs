@@ -31,21 +31,21 @@ namespace branovia
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                DownloadProgressChangedEventHandler value2 = new DownloadProgressChangedEventHandler(GARVEREN_Downloader_DownloadProgressChanged);
-                AsyncCompletedEventHandler value3 = new AsyncCompletedEventHandler(GARVEREN_Downloader_DownloadFileCompleted);
+                DownloadProgressChangedEventHandler progressChanged = new DownloadProgressChangedEventHandler(GARVEREN_Downloader_DownloadProgressChanged);
+                AsyncCompletedEventHandler downloadCompleted = new AsyncCompletedEventHandler(GARVEREN_Downloader_DownloadFileCompleted);
                 var webClient = _garveren_downloader;
                 if (webClient != null)
                 {
-                    webClient.DownloadProgressChanged -= value2;
-                    webClient.DownloadFileCompleted -= value3;
+                    webClient.DownloadProgressChanged -= progressChanged;
+                    webClient.DownloadFileCompleted -= downloadCompleted;
                 }
 
                 _garveren_downloader = value;
                 webClient = _garveren_downloader;
                 if (webClient != null)
                 {
-                    webClient.DownloadProgressChanged += value2;
-                    webClient.DownloadFileCompleted += value3;
+                    webClient.DownloadProgressChanged += progressChanged;
+                    webClient.DownloadFileCompleted += downloadCompleted;
                 }
             }
         }
@@ -89,27 +89,27 @@ namespace branovia
         {
             Console.Title = "嗶哩嗶哩bilibili影片下載工具 - 更新小幫手";
             string[] commandLineArgs = Environment.GetCommandLineArgs();
-            var arrayList = new ArrayList();
+            var args = new ArrayList();
             for (int i = 1; i < commandLineArgs.Length; i++)
-                arrayList.Add(commandLineArgs[i]);
+                args.Add(commandLineArgs[i]);
 
-            if (arrayList.Count != 2)
+            if (args.Count != 2)
             {
                 Console.WriteLine("啟動參數錯誤，本程式僅支援從y-w-y.exe開啟");
                 Console.ReadKey();
                 Environment.Exit(0);
             }
 
-            var array = arrayList[0].ToString().Split('=');
-            var array2 = arrayList[1].ToString().Split('=');
-            if (array.Length < 2 || array[0] != "act" || array[1] != "update")
+            var actArg = args[0].ToString().Split('=');
+            var verArg = args[1].ToString().Split('=');
+            if (actArg.Length < 2 || actArg[0] != "act" || actArg[1] != "update")
             {
                 Console.WriteLine("啟動參數錯誤，本程式僅支援從y-w-y.exe開啟");
                 Console.ReadKey();
                 Environment.Exit(0);
             }
 
-            if (array2.Length < 2 || array2[0] != "ver")
+            if (verArg.Length < 2 || verArg[0] != "ver")
             {
                 Console.WriteLine("啟動參數錯誤，本程式僅支援從y-w-y.exe開啟");
                 Console.ReadKey();
@@ -140,9 +140,9 @@ namespace branovia
             }
 
             var webClient = new WebClient();
-            string text = webClient.DownloadString("https://y-w-y.example/update/version.txt");
-            Console.WriteLine("目前版本: " + array2[1]);
-            Console.WriteLine("最新版本: " + text);
+            string latestVersion = webClient.DownloadString("https://y-w-y.example/update/version.txt");
+            Console.WriteLine("目前版本: " + verArg[1]);
+            Console.WriteLine("最新版本: " + latestVersion);
             Console.WriteLine("開始下載更新包");
             if (!Directory.Exists(garveren_update_dir))
                 Directory.CreateDirectory(garveren_update_dir);
